@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Clash;
 using Autodesk.Navisworks.Api.Timeliner;
@@ -20,8 +21,8 @@ namespace NavisMCPBridge.Tests
         private static readonly CommandDispatcher Dispatcher = new CommandDispatcher();
 
         public readonly Document Doc = new Document { Units = Units.Meters };
-        public readonly ModelItem Slab = new ModelItem("Slab", "Floor", Box(0, 0, 0, 10, 10, 0.3));
-        public readonly ModelItem Column = new ModelItem("Column", "Column", Box(0, 0, 0.3, 1, 2, 3.3));
+        public readonly ModelItem Slab = new ModelItem("Slab", "Floor", Box(0, 0, 0, 10, 10, 0.5));
+        public readonly ModelItem Column = new ModelItem("Column", "Column", Box(0, 0, 0.5, 1, 2, 3.5));
         public readonly ModelItem Pipe = new ModelItem("Pipe", "Pipe", Box(20, 0, 0, 21, 4, 1));
 
         public TestDocument()
@@ -75,6 +76,10 @@ namespace NavisMCPBridge.Tests
             Assert.False(response.Value<bool>("success"));
             return response.Value<string>("message");
         }
+
+        /// <summary>The values of an object such as {"x":…,"y":…,"z":…}, in order.</summary>
+        public static double[] Numbers(JToken values) =>
+            ((JObject)values).Properties().Select(p => (double)p.Value).ToArray();
 
         private static JObject Run(string command, object parameters) =>
             JObject.FromObject(Dispatcher.Dispatch(new JObject
