@@ -134,12 +134,13 @@ namespace NavisMCPBridge.Commands
                 ["d"] = rot.D
             };
 
-            // This key is filled from the world up vector.
+            // The camera looks along its local -Z axis turned by the rotation (A, B, C the vector
+            // part, D the scalar); the identity rotation gives (0, 0, -1).
             data["view_direction"] = new JObject
             {
-                ["x"] = viewpoint.WorldUpVector.X,
-                ["y"] = viewpoint.WorldUpVector.Y,
-                ["z"] = viewpoint.WorldUpVector.Z
+                ["x"] = -2 * (rot.A * rot.C + rot.B * rot.D),
+                ["y"] = 2 * (rot.A * rot.D - rot.B * rot.C),
+                ["z"] = 2 * (rot.A * rot.A + rot.B * rot.B) - 1
             };
 
             // Height field or focal distance
