@@ -285,8 +285,9 @@ namespace NavisMCPBridge.Commands
                 // Recurse into child tasks
                 if (task.Children.Any())
                 {
-                    // Children are read from the task captured before the replace, and that same
-                    // task is passed as the parent.
+                    // Children are read from the task as it now stands in the document (the stored
+                    // copy after a replace), and that task is passed as the parent.
+                    task = (TimelinerTask)(parent != null ? parent.Children : timeliner.Tasks)[index];
                     AssignTaskTypes(timeliner, task.Children, task, typeName, ref assigned);
                 }
 
