@@ -61,12 +61,14 @@ namespace NavisMCPBridge.Tests
 
             var unknown = connection.Send("{\"id\":\"1\",\"command\":\"fly\"}");
             var notJson = connection.Send("this is not json");
+            var oddShape = connection.Send("{\"id\":\"2\",\"command\":{}}");
             var throwing = connection.Send("{\"id\":\"3\",\"command\":\"measure_distance\",\"params\":{\"point_a\":{\"x\":\"far\"},\"point_b\":{}}}");
             var ping = connection.Send("{\"id\":\"4\",\"command\":\"ping\"}");
 
             Assert.Equal("1", unknown.Value<string>("id"));
             Assert.Equal("Unknown command: fly", unknown.Value<string>("message"));
             Assert.False(notJson.Value<bool>("success"));
+            Assert.False(oddShape.Value<bool>("success"));
             Assert.Equal("3", throwing.Value<string>("id"));
             Assert.StartsWith("Command 'measure_distance' failed", throwing.Value<string>("message"));
             Assert.True(ping.Value<bool>("success"));

@@ -27,8 +27,9 @@ namespace NavisMCPBridge.Core
         /// <summary>An unknown command, or one that throws, gives an error response.</summary>
         public McpResponse Dispatch(JObject request)
         {
-            var id = request.Value<string>("id") ?? "";
-            var name = request.Value<string>("command");
+            // Read as plain values, so an id or command of another shape is answered, not thrown.
+            var id = (request["id"] as JValue)?.ToString() ?? "";
+            var name = (request["command"] as JValue)?.ToString();
 
             McpResponse response;
             if (name == null || !commands.TryGetValue(name, out var command))
