@@ -22,7 +22,7 @@ namespace Autodesk.Navisworks.Api
         public string RuntimeProductName => "Navisworks API stand-in";
     }
 
-    public enum Units { Meters, Centimeters, Millimeters, Feet, Inches }
+    public enum Units { Meters, Millimeters, Feet }
 
     public class Document
     {

@@ -41,7 +41,7 @@ namespace Autodesk.Navisworks.Api.Clash
         public ClashTestStatus Status { get; set; }
     }
 
-    public enum ClashResultStatus { New, Active, Reviewed, Approved, Resolved }
+    public enum ClashResultStatus { New, Active, Approved, Resolved }
 
     public class ClashResult : SavedItem
     {

@@ -18,7 +18,7 @@ namespace Autodesk.Navisworks.Api
 
         public string DisplayName { get; }
         public string ClassDisplayName { get; }
-        public Guid InstanceGuid { get; set; } = Guid.NewGuid();
+        public Guid InstanceGuid { get; } = Guid.NewGuid();
         public bool IsHidden { get; set; }
         public bool IsRequired { get; set; }
         public BoundingBox3D Geometry { get; }
@@ -92,19 +92,5 @@ namespace Autodesk.Navisworks.Api
         public double B { get; }
         public double C { get; }
         public double D { get; }
-    }
-
-    public class UnitVector3D
-    {
-        public UnitVector3D(double x, double y, double z)
-        {
-            X = x;
-            Y = y;
-            Z = z;
-        }
-
-        public double X { get; }
-        public double Y { get; }
-        public double Z { get; }
     }
 }

@@ -38,8 +38,6 @@ namespace Autodesk.Navisworks.Api
     {
         private readonly List<SavedItem> items = new List<SavedItem>();
 
-        public int Count => items.Count;
-
         public SavedItem this[int index]
         {
             get => items[index];

@@ -13,7 +13,6 @@ namespace Autodesk.Navisworks.Api
         public Rotation3D Rotation { get; set; } = new Rotation3D(0, 0, 0, 1);
         public ViewpointProjection Projection { get; set; }
         public double HeightField { get; set; }
-        public UnitVector3D WorldUpVector { get; set; } = new UnitVector3D(0, 0, 1);
         public ClipPlaneSet ClipPlanes { get; private set; } = new ClipPlaneSet();
 
         public bool HasFocalDistance => focalDistance.HasValue;
