@@ -244,7 +244,7 @@ namespace NavisMCPBridge.Commands
 
             try
             {
-                target.Status = status;
+                clashPlugin.TestsData.TestsEditResultStatus(target, status);
                 return McpResponse.Ok("",
                     $"Status updated to '{status}' for result '{target.DisplayName}'",
                     new JObject

@@ -30,7 +30,8 @@ namespace NavisMCPBridge.Commands
 
             try
             {
-                doc.TryOpenFile(path);
+                if (!doc.TryOpenFile(path))
+                    return McpResponse.Error("", $"Failed to open file: {path}");
 
                 var data = new JObject
                 {

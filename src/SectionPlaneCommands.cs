@@ -19,12 +19,12 @@ namespace NavisMCPBridge.Commands
             var doc = Autodesk.Navisworks.Api.Application.ActiveDocument;
             if (doc == null) return McpResponse.Error("", "No active document");
 
-            // A missing or null plane_index selects plane 0. The value goes to the clip plane
-            // calls without any range check.
-            int planeIndex = parameters?.Value<int?>("plane_index") ?? 0;
-
             try
             {
+                // A missing or null plane_index selects plane 0. The value goes to the clip plane
+                // calls without any range check.
+                int planeIndex = parameters?.Value<int?>("plane_index") ?? 0;
+
                 // The edits go to a copy, and they reach the document only through CopyFrom at the
                 // end. Every early return before that leaves the view untouched.
                 var viewpoint = doc.CurrentViewpoint.Value.CreateCopy();
@@ -82,12 +82,13 @@ namespace NavisMCPBridge.Commands
                 var type = clipPlanes.GetType();
 
                 // Try to call SetClipPlaneEnabled
+                bool planeSet = false;
                 var enableMethod = type.GetMethod("SetClipPlaneEnabled");
                 if (enableMethod != null)
                 {
                     // The plane is enabled before its equation is set. If SetClipPlane or a
-                    // four-double constructor is missing, the plane stays enabled with whatever
-                    // equation it already had.
+                    // four-double constructor is missing, the equation is not set, and the
+                    // command answers with an error below.
                     enableMethod.Invoke(clipPlanes, new object[] { planeIndex, true });
 
                     // Try to set plane equation via SetClipPlane (needs ClipPlane param)
@@ -107,6 +108,7 @@ namespace NavisMCPBridge.Commands
                             {
                                 var plane = ctor.Invoke(new object[] { nx, ny, nz, distance });
                                 setPlaneMethod.Invoke(clipPlanes, new object[] { planeIndex, plane });
+                                planeSet = true;
                             }
                         }
                     }
@@ -116,8 +118,8 @@ namespace NavisMCPBridge.Commands
                     // Last resort: try InvokeMember
                     try
                     {
-                        // This branch enables the plane but never sets its equation. So the normal
-                        // and point in the response may not match the view.
+                        // This branch enables the plane but never sets its equation, so the command
+                        // answers with an error below.
                         type.InvokeMember("SetClipPlaneEnabled",
                             BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod,
                             null, clipPlanes, new object[] { planeIndex, true });
@@ -131,8 +133,12 @@ namespace NavisMCPBridge.Commands
                     }
                 }
 
-                // This runs even when only the enable step succeeded, and the response still
-                // reports the requested normal and distance.
+                // A plane whose equation was not set is not reported as the requested one.
+                if (!planeSet)
+                    return McpResponse.Error("",
+                        $"Section plane {planeIndex} could not be set. " +
+                        $"Plane parameters: normal=({nx},{ny},{nz}), distance={distance}");
+
                 doc.CurrentViewpoint.CopyFrom(viewpoint);
 
                 return McpResponse.Ok("", $"Section plane {planeIndex} enabled", new JObject
@@ -208,7 +214,9 @@ namespace NavisMCPBridge.Commands
                         // Fallback: disable each plane up to Count
                         var countProperty = type.GetProperty("Count");
                         // If neither SetAllEnabled nor Count with SetClipPlaneEnabled exists,
-                        // nothing is disabled, yet the success message is still returned.
+                        // nothing can be disabled, and the command answers with an error.
+                        if (countProperty == null || type.GetMethod("SetClipPlaneEnabled") == null)
+                            return McpResponse.Error("", "Section plane API not accessible via reflection.");
                         if (countProperty != null)
                         {
                             // The loop covers planes 0 through Count-1.

@@ -43,6 +43,11 @@ namespace NavisMCPBridge.Tests
             Assert.Equal(path, data.Value<string>("file_name"));
             Assert.Equal(1, data.Value<int>("model_count"));
             Assert.Equal("open.nwd", Application.ActiveDocument.Models[0].RootItem.DisplayName);
+
+            var empty = TempFile("empty.nwd");
+            File.WriteAllText(empty, "");
+            Assert.Equal($"Failed to open file: {empty}", Fail("open_file", new { path = empty }));
+            Assert.Equal(path, test.Doc.FileName);
         }
 
         [Fact]

@@ -45,10 +45,13 @@ namespace Autodesk.Navisworks.Api
         public string Title => string.IsNullOrEmpty(FileName) ? "Untitled" : Path.GetFileName(FileName);
         public bool IsClear => Models.Count == 0;
 
-        /// <summary>Replaces the models with one model for the file; false when it does not exist.</summary>
+        /// <summary>
+        /// Replaces the models with one model for the file; false, with the document left as it
+        /// was, when the file does not exist or cannot be loaded (an empty file).
+        /// </summary>
         public bool TryOpenFile(string path)
         {
-            if (!File.Exists(path)) return false;
+            if (!File.Exists(path) || new FileInfo(path).Length == 0) return false;
             Models.Clear();
             CurrentSelection.CopyFrom(new ModelItem[0]);
             AppendFile(path);

@@ -1,7 +1,9 @@
 // Stand-in for the Navisworks API (Navisworks is not on these machines): clash tests and their
 // results as the document holds them. No clash engine is rebuilt: running a test marks it as
-// run, and its results are those the document holds.
+// run, and its results are those the document holds. A result the document holds is read-only;
+// its status changes through TestsEditResultStatus.
 using System;
+using System.Linq;
 
 namespace Autodesk.Navisworks.Api.Clash
 {
@@ -21,7 +23,14 @@ namespace Autodesk.Navisworks.Api.Clash
 
         public void TestsRunTest(ClashTest test) => test.Status = ClashTestStatus.Done;
 
-        public void TestsAddCopy(GroupItem parent, ClashTest test) => parent.Children.Add(test.CreateCopy());
+        public void TestsAddCopy(GroupItem parent, ClashTest test)
+        {
+            var copy = (ClashTest)test.CreateCopy();
+            foreach (var result in copy.Children.OfType<ClashResult>()) result.IsReadOnly = true;
+            parent.Children.Add(copy);
+        }
+
+        public void TestsEditResultStatus(ClashResult result, ClashResultStatus status) => result.SetStatus(status);
     }
 
     public class ClashTests
@@ -47,17 +56,26 @@ namespace Autodesk.Navisworks.Api.Clash
     {
         private ClashResultStatus status;
 
-        /// <summary>Approving records who approved the result and when.</summary>
+        /// <summary>Set while a result is built; the document's results refuse it.</summary>
         public ClashResultStatus Status
         {
             get => status;
             set
             {
-                status = value;
-                if (value != ClashResultStatus.Approved) return;
-                ApprovedBy = Environment.UserName;
-                ApprovedTime = DateTime.Now;
+                if (IsReadOnly) throw new InvalidOperationException("The clash result is read-only");
+                SetStatus(value);
             }
+        }
+
+        internal bool IsReadOnly { get; set; }
+
+        /// <summary>Approving records who approved the result and when.</summary>
+        internal void SetStatus(ClashResultStatus value)
+        {
+            status = value;
+            if (value != ClashResultStatus.Approved) return;
+            ApprovedBy = Environment.UserName;
+            ApprovedTime = DateTime.Now;
         }
 
         public double Distance { get; set; }
