@@ -213,22 +213,17 @@ namespace NavisMCPBridge.Commands
                     {
                         // Fallback: disable each plane up to Count
                         var countProperty = type.GetProperty("Count");
+                        var disableMethod = type.GetMethod("SetClipPlaneEnabled");
                         // If neither SetAllEnabled nor Count with SetClipPlaneEnabled exists,
                         // nothing can be disabled, and the command answers with an error.
-                        if (countProperty == null || type.GetMethod("SetClipPlaneEnabled") == null)
+                        if (countProperty == null || disableMethod == null)
                             return McpResponse.Error("", "Section plane API not accessible via reflection.");
-                        if (countProperty != null)
+
+                        // The loop covers planes 0 through Count-1.
+                        int count = (int)countProperty.GetValue(clipPlanes);
+                        for (int i = 0; i < count; i++)
                         {
-                            // The loop covers planes 0 through Count-1.
-                            int count = (int)countProperty.GetValue(clipPlanes);
-                            var disableMethod = type.GetMethod("SetClipPlaneEnabled");
-                            if (disableMethod != null)
-                            {
-                                for (int i = 0; i < count; i++)
-                                {
-                                    disableMethod.Invoke(clipPlanes, new object[] { i, false });
-                                }
-                            }
+                            disableMethod.Invoke(clipPlanes, new object[] { i, false });
                         }
                     }
                 }
