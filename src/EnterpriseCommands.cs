@@ -10,7 +10,7 @@ using NavisMCPBridge.Models;
 namespace NavisMCPBridge.Commands
 {
     // ============================================================
-    // 19. Run Clash Test
+    // Run Clash Test
     // ============================================================
     public class RunClashTestCommand : INavisCommand
     {
@@ -81,7 +81,7 @@ namespace NavisMCPBridge.Commands
     }
 
     // ============================================================
-    // 20. Get Clash Results
+    // Get Clash Results
     // ============================================================
     public class GetClashResultsCommand : INavisCommand
     {
@@ -190,7 +190,7 @@ namespace NavisMCPBridge.Commands
     }
 
     // ============================================================
-    // 21. Update Clash Result Status
+    // Update Clash Result Status
     // ============================================================
     public class UpdateClashResultStatusCommand : INavisCommand
     {
@@ -261,7 +261,7 @@ namespace NavisMCPBridge.Commands
     }
 
     // ============================================================
-    // 22. Create Clash Test
+    // Create Clash Test
     // ============================================================
     public class CreateClashTestCommand : INavisCommand
     {
@@ -325,7 +325,7 @@ namespace NavisMCPBridge.Commands
     }
 
     // ============================================================
-    // 23. Export Clash Report
+    // Export Clash Report
     // ============================================================
     public class ExportClashReportCommand : INavisCommand
     {
@@ -444,7 +444,7 @@ namespace NavisMCPBridge.Commands
     }
 
     // ============================================================
-    // 24. Ping (connection test)
+    // Ping (connection test)
     // ============================================================
     public class PingCommand : INavisCommand
     {
@@ -466,7 +466,7 @@ namespace NavisMCPBridge.Commands
     }
 
     // ============================================================
-    // 25. Get Document Info
+    // Get Document Info
     // ============================================================
     public class GetDocInfoCommand : INavisCommand
     {
