@@ -33,8 +33,7 @@ namespace NavisMCPBridge.Commands
             try
             {
                 // Run the clash test
-                var testsData = clashPlugin.TestsData;
-                testsData.TestsRunTest(test);
+                clashPlugin.TestsData.TestsRunTest(test);
 
                 // Count results
                 int resultCount = 0;

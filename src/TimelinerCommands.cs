@@ -16,10 +16,9 @@ namespace NavisMCPBridge.Commands
     {
         public static DocumentTimeliner Get(Document doc)
         {
-            var tl = doc.Timeliner;
             // This returns null when the document's Timeliner is not a DocumentTimeliner. Callers
             // treat that as TimeLiner being unavailable.
-            return tl as DocumentTimeliner;
+            return doc.Timeliner as DocumentTimeliner;
         }
     }
 
@@ -237,15 +236,12 @@ namespace NavisMCPBridge.Commands
                 var state = simHelper.GetSimulationState();
 
                 // Verify the simulation time was set by reading it back
-                DateTime actualSimTime;
-                string timeStr = "";
+                string timeStr;
                 try
                 {
                     // The time is read back so the response shows what the simulation actually
                     // holds, which may differ from the requested date.
-                    actualSimTime = simHelper.GetSimulationTime();
-                    // GetSimulationTime returns DateTime
-                    timeStr = actualSimTime.ToString("yyyy-MM-dd HH:mm:ss");
+                    timeStr = simHelper.GetSimulationTime().ToString("yyyy-MM-dd HH:mm:ss");
                 }
                 catch
                 {

@@ -20,10 +20,9 @@ namespace NavisMCPBridge.Commands
             if (doc == null)
                 return McpResponse.Error("", "No active document");
 
-            var savedViewpoints = doc.SavedViewpoints;
             var results = new JArray();
             // Root items get an empty parent path, so their path is just their own name.
-            CollectViewpoints(savedViewpoints.Value, results, "");
+            CollectViewpoints(doc.SavedViewpoints.Value, results, "");
 
             var data = new JObject
             {
