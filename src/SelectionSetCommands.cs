@@ -21,13 +21,13 @@ namespace NavisMCPBridge.Commands
             // The root gets an empty parent path, so top-level paths are just the display name.
             CollectSelectionSets(doc.SelectionSets.Value, sets, "");
 
-            var items = new JObject
+            var data = new JObject
             {
                 ["count"] = sets.Count,
                 ["selection_sets"] = sets,
             };
 
-            return McpResponse.Ok("", $"{sets.Count} selection set(s)", items);
+            return McpResponse.Ok("", $"{sets.Count} selection set(s)", data);
         }
 
         private void CollectSelectionSets(SavedItemCollection items, JArray output, string parentPath)
